@@ -81,6 +81,10 @@ namespace CertiControl
         {
             base.OnStartup(e);
 
+            DispatcherUnhandledException += App_DispatcherUnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+
             var appDataPath = Constantes.APP_DATAPATH;
             // Creates the folder if it is missing, because SQLite does not create missing
             // directories for its database file and opening would fail on the first run.
@@ -98,8 +102,9 @@ namespace CertiControl
 
             // Crear la base de datos si no existe
             context.Database.EnsureCreated();
+            CheckDatabase(context);
 
-            // Inicializar datos de ejemplo en SQLite
+            // Inicializar la base de datos SQLite (modo WAL)
             DbInitializer.Initialize(context);
 
             // Obtener instancias de los servicios

@@ -10,7 +10,7 @@
 using CertiControl.controller;
 using CertiControl.interfaces;
 using CertiControl.model;
-using CertiControl.model.Constantes;
+using static CertiControl.model.Constantes;
 using CertiControl.repositorio;
 using System;
 using System.IO;

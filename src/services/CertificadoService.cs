@@ -34,7 +34,7 @@ namespace CertiControl.services
         /// </summary>
         public event EventHandler<MensajeEventArgs> MensajeEnviado;
         /// <summary>
-        /// Supplied by the constructor and used here only to update and save community rows.
+        /// Supplied by the constructor and used to save community rows and certificate records.
         /// </summary>
         private readonly FincaDataContext _context;
         /// <summary>
@@ -52,28 +52,35 @@ namespace CertiControl.services
         }
 
         /// <summary>
-        /// Intended to create a new certificate; currently performs no action.
+        /// Records a new certificate in the database.
         /// </summary>
         /// <param name="certificado">The certificate to create.</param>
         public void Create(CertificadoModel certificado)
         {
+            _context.Certificados.Add(certificado);
+            _context.SaveChanges();
         }
 
         /// <summary>
-        /// Intended to delete a certificate by its unique identifier; currently performs no action.
+        /// Deletes the record of a certificate by its unique identifier.
         /// </summary>
         /// <param name="Id">The unique identifier of the certificate to delete.</param>
         public void Delete(int Id)
         {
+            var certificado = _context.Certificados.Find(Id);
+            if (certificado == null) return;
+            _context.Certificados.Remove(certificado);
+            _context.SaveChanges();
         }
 
         /// <summary>
-        /// Intended to update the details of an existing certificate; currently performs no action.
+        /// Saves the details of an existing certificate.
         /// </summary>
         /// <param name="certificado">The certificate object containing updated details.</param>
         public void Update(CertificadoModel certificado)
         {
-           
+            _context.Certificados.Update(certificado);
+            _context.SaveChanges();
         }
 
         /// <summary>
@@ -88,22 +95,22 @@ namespace CertiControl.services
 
 
         /// <summary>
-        /// Returns a new, empty certificate object.
+        /// Returns the recorded certificate with that identifier.
         /// </summary>
         /// <param name="Id">The unique identifier of the certificate.</param>
-        /// <returns>Returns an empty certificate object.</returns>
+        /// <returns>Returns the certificate, or null when none has that identifier.</returns>
         public CertificadoModel Get(int Id)
         {
-            return new CertificadoModel();
+            return _context.Certificados.Find(Id)!;
         }
 
         /// <summary>
-        /// Returns an empty list of certificates.
+        /// Returns every recorded certificate.
         /// </summary>
-        /// <returns>Returns an empty list.</returns>
+        /// <returns>Returns the list of certificates.</returns>
         public List<CertificadoModel> GetAll()
         {
-            return new List<CertificadoModel>();
+            return _context.Certificados.ToList();
         }
 
         /// <summary>

@@ -11,7 +11,7 @@
 using CertiControl.Commands;
 using CertiControl.controller;
 using CertiControl.model;
-using CertiControl.model.Constantes;
+using static CertiControl.model.Constantes;
 using CertiControl.views;
 using CertiControl.views.controls;
 using MessageBox = System.Windows.MessageBox;
@@ -179,7 +179,8 @@ namespace CertiControl.viewmodel
             // InitThreadAutomaticUninstall reads uninstallTimer.IsEnabled and would fail on a null
             // field.
             uninstallTimer = new DispatcherTimer();
-            timeRemaining = new DispatcherTimer();
+            timeRemaining = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            timeRemaining.Tick += (s, e) => CalculateRemainingTime();
             TiempoRestanteTexto = "Tiempo restante: 00:00:00";
 
             // LoadConfiguration already calls InitThreadAutomaticUninstall. The next call
@@ -272,6 +273,7 @@ namespace CertiControl.viewmodel
             Configuracion viewConfiguracion = new Configuracion();
             // ShowDialog blocks until the configuration window closes.
             viewConfiguracion.ShowDialog();
+            LoadConfiguration();
         }
 
         ///<summary>
@@ -377,6 +379,8 @@ namespace CertiControl.viewmodel
             uninstallTimer.Interval = TimeSpan.FromMinutes(automaticUninstallMinutes);
             uninstallTimer.Tick += (s, e) => AutomaticUninstall();
             uninstallTimer.Start();
+            _automaticUninstallTimeRemaining = uninstallTimer.Interval;
+            timeRemaining.Start();
         }
 
         /// <summary>

@@ -21,9 +21,9 @@ namespace CertiControl.controller
         /// <summary>
         /// Endpoints are appended to this prefix by plain concatenation, so the prefix keeps its
         /// trailing slash and an endpoint starting with a slash would produce a double slash in the
-        /// URL.
+        /// URL. The environment variable TALMEVIK_API_URL, where set, takes the place of this address.
         /// </summary>
-        private const string BaseUrl = "https://api.portal.example/api/v1/public/";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("TALMEVIK_API_URL") ?? "https://api.portal.example/api/v1/public/";
         /// <summary>
         /// Static, so every ApiTalmevik instance shares one client and its connection pool;
         /// per-call headers are therefore set on each HttpRequestMessage instead of on the client's

@@ -1,9 +1,9 @@
 /*
  * Builds the dependency container, then on startup creates the SQLite database under the
- * application data folder, seeds it and publishes the two services as static properties for the
+ * application data folder, turns it to WAL journal mode and publishes the two services as static properties for the
  * windows to use. The container is built in the constructor, before OnStartup runs, so the
  * services can be resolved as soon as startup begins. OnStartup also opens a separate context of
- * its own, which is used for schema creation and seeding and is kept until exit. On exit that kept
+ * its own, which is used for schema creation and the WAL setting and is kept until exit. On exit that kept
  * context checkpoints the write-ahead log and is disposed, so all pending changes end up in the
  * single database file. EnsureCreated only builds the schema when the file is absent and leaves an
  * existing file as it is.

@@ -44,9 +44,8 @@ namespace CertiControl.controller
 
         private void CheckInternetConnection()
         {
-            // The flag is set to true unconditionally, so HasInternetConnection reports true for
-            // every instance.
-            _hasInternetConnection = true;
+            // The flag takes the program's own network check, read once when the instance is made.
+            _hasInternetConnection = Main.IsInternetAvailable();
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 /*
  * Signs a user in against the web service and decides whether the session may continue. Login
- * posts the credentials and reads the claims of the returned JWT. It stores the token, and only
- * for the ROLE_ADMINFINCAS role also stores the user's id, name and email in UserSettings.
+ * posts the credentials and reads the claims of the returned JWT. Only for the ROLE_ADMINFINCAS
+ * role does it store the token and the user's id, name and email in UserSettings.
  * Authenticated then treats any stored token as a live session. Other controllers read these
  * stored values, such as the Id used to build community routes.
  */
@@ -80,8 +80,6 @@ namespace CertiControl.controller
 
                     if (claimsDictionary != null && claimsDictionary.ContainsKey("userData"))
                     {
-                        UserSettings.SaveValue("Fincatoken", response.data.token.ToString());
-                        
                         data = claimsDictionary["userData"];
                     }
                     if (!string.IsNullOrEmpty(data))
@@ -95,6 +93,7 @@ namespace CertiControl.controller
                         // letter case is rejected.
                         if (Array.IndexOf(filteredRoles, user.role) >= 0)
                         {
+                            UserSettings.SaveValue("Fincatoken", response.data.token.ToString());
                             UserSettings.SaveValue("Id", user.id);
                             UserSettings.SaveValue("Name", user.nombre);
                             UserSettings.SaveValue("Email", user.email);

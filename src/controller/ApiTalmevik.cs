@@ -156,6 +156,20 @@ namespace CertiControl.controller
             }
         }
 
+        /// <summary>
+        /// A request message can be sent only once, so each attempt of GetAsync and PostAsync sends
+        /// a new copy with the same headers and content.
+        /// </summary>
+        private static HttpRequestMessage Copia(HttpRequestMessage request)
+        {
+            var copia = new HttpRequestMessage(request.Method, request.RequestUri) { Content = request.Content };
+            foreach (var header in request.Headers)
+            {
+                copia.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            return copia;
+        }
+
         public async Task<ApiResponse> GetAsync(string endpoint, bool useCookie = false)
         {
             string url = $"{BaseUrl}{endpoint}";
@@ -187,7 +201,7 @@ namespace CertiControl.controller
             {
                 try
                 {
-                    using var response = await _httpClient.SendAsync(request);
+                    using var response = await _httpClient.SendAsync(Copia(request));
 
                     response.EnsureSuccessStatusCode();
 
@@ -235,7 +249,7 @@ namespace CertiControl.controller
             {
                 try
                 {
-                    using var response = await _httpClient.SendAsync(request);
+                    using var response = await _httpClient.SendAsync(Copia(request));
 
                     var responseBody = await response.Content.ReadAsStringAsync();
 

@@ -33,5 +33,13 @@ namespace CertiControl.Tests
                 UserSettings.SaveValue("Fincatoken", "");
             }
         }
+
+        [Fact]
+        public async Task GetAsyncReintentaUnaRespuestaDeErrorYAlTercerIntentoLaDaComoExcepcion()
+        {
+            // Sin cookie la sustitución responde 401; cada reintento envía una petición nueva.
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => new ApiTalmevik().GetAsync(Routes.ListadoComunidades.Replace("[idadministrador]", "1")));
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, error.StatusCode);
+        }
     }
 }

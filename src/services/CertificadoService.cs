@@ -131,7 +131,7 @@ namespace CertiControl.services
 
                 // Activado is set on each model before the store operation, so the in-memory flag
                 // changes even if the import or removal fails. Only a successful operation leads
-                // to Update.
+                // to Update, and bResultado holds the outcome of the last certificate.
                 certificados.ForEach(certificate =>
                 {
                     certificate.Activado = newStatus;
@@ -145,6 +145,7 @@ namespace CertiControl.services
                         _password = Security.Decrypt(certificate.Password);
                         var addResult = this.ImportCertificate(_certificate, _password, true);
                         if(addResult.Item1)Update(certificate);
+                        bResultado = addResult.Item1;
                         sMensaje += addResult.Item2;
                     }
                     else
@@ -153,6 +154,7 @@ namespace CertiControl.services
                         // the store gives a failure line, not an exception.
                         var removeResult = this.RemoveCertificate(certificate.Thumbprint);
                         if(removeResult.Item1) Update(certificate);
+                        bResultado = removeResult.Item1;
                         sMensaje += removeResult.Item2;
                     }
                 });
@@ -238,7 +240,7 @@ namespace CertiControl.services
                             else
                             {
                                 OnMensajeEnviado("No se ha podido descargar el certificado");
-                                sMensaje = "No se ha podido descargar el certificado";
+                                sMensaje += "No se ha podido descargar el certificado" + Environment.NewLine;
                             }
                         }
                     }

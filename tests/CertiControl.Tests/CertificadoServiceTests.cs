@@ -59,7 +59,7 @@ namespace CertiControl.Tests
                 Assert.Equal("Garcia Lopez", registro.CN);
                 Assert.Equal("Garcia", registro.SN);
 
-                servicio.ChangeStatus(new List<CertificadoModel> { registro }, false);
+                Assert.True(servicio.ChangeStatus(new List<CertificadoModel> { registro }, false).Item1);
                 Assert.False(Apoyo.EnAlmacen(certificado.Thumbprint));
                 Assert.False(new CertificadoService(Apoyo.Contexto(conexion)).Get(registro.Id).Activado);
 

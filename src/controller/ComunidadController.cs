@@ -202,8 +202,8 @@ namespace CertiControl.controller
 
                 // 3️⃣ Eliminar comunidades locales que ya no están en Talmevik
                 var comunidadesTalmevikIds = comunidadesTalmevik.Select(c => c.Id).ToList();
-                // An empty remote list, which LoadFromTalmevikAsync also returns for a non-ok
-                // reply, marks every local community for deletion.
+                // An empty remote list marks every local community for deletion; a non-ok reply
+                // throws above instead.
                 var comunidadesEliminar = comunidadesLocales
                     .Where(local => !comunidadesTalmevikIds.Contains(local.Id))
                     .ToList();
@@ -268,8 +268,8 @@ namespace CertiControl.controller
         /// <returns></returns>
         public async Task<List<ComunidadesModel>> LoadFromTalmevikAsync()
         {
-            // Returns an empty list unless the reply's status is ok and it carries communities;
-            // the null-conditional checks treat an empty ApiResponse as that case.
+            // An ok reply without communities gives an empty list. Any other reply, an empty
+            // ApiResponse included, throws, so the caller does not take it for an empty list.
             List<ComunidadesModel> listComunidades = new();
 
             // As in Load, int.Parse throws when no numeric Id has been saved.
@@ -287,6 +287,10 @@ namespace CertiControl.controller
                     await UpdateComunidadesInDatabaseAsync(listComunidades);
                     
                 }
+            }
+            else
+            {
+                throw new InvalidOperationException("Talmevik no ha devuelto las comunidades");
             }
             return listComunidades;
         }

@@ -1,3 +1,4 @@
+using CertiControl.controller;
 using CertiControl.model;
 using CertiControl.services;
 
@@ -36,6 +37,21 @@ namespace CertiControl.Tests
             var guardada = Assert.Single(Apoyo.Contexto(conexion).Comunidades.ToList());
             Assert.Equal(1, guardada.Id);
             Assert.Equal("Uno nuevo", guardada.Nombre);
+        }
+
+        [Fact]
+        public async Task UnaRespuestaSinEstadoOkNoSeTomaPorUnaListaVacia()
+        {
+            // Sin token guardado la respuesta llega vacía; la sincronización no debe borrar con ella.
+            UserSettings.SaveValue("Id", "42");
+            try
+            {
+                await Assert.ThrowsAnyAsync<Exception>(() => new ComunidadController().LoadFromTalmevikAsync());
+            }
+            finally
+            {
+                UserSettings.SaveValue("Id", "");
+            }
         }
     }
 }

@@ -44,8 +44,8 @@ namespace CertiControl.views
 
         private void uninstalMinutes_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            // Rejects typed text that contains any non-digit; with MaxLength 4 this keeps typed
-            // values between 0 and 9999, which int.Parse handles.
+            // Rejects typed text that contains any non-digit; pasted text is not seen here, and
+            // btnGuardar_Click saves 30 for one with a non-digit.
             e.Handled = new Regex("[^0-9]+").IsMatch(e.Text);
         }
 
@@ -58,9 +58,9 @@ namespace CertiControl.views
 
         private void btnGuardar_Click(object sender, RoutedEventArgs e)
         {
-            // Empty input saves 30 and a single "0" saves 1; any other digits are saved as typed,
-            // so "45" is saved as 45.
-            if (String.IsNullOrEmpty(txtUninstalMinutes.Text))
+            // Empty input, or pasted text with a non-digit, saves 30 and a single "0" saves 1; any
+            // other digits are saved as typed, so "45" is saved as 45.
+            if (String.IsNullOrEmpty(txtUninstalMinutes.Text) || new Regex("[^0-9]+").IsMatch(txtUninstalMinutes.Text))
             {
                 txtUninstalMinutes.Text = "30";
             }

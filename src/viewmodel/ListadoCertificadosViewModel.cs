@@ -179,6 +179,7 @@ namespace CertiControl.viewmodel
             // InitThreadAutomaticUninstall reads uninstallTimer.IsEnabled and would fail on a null
             // field.
             uninstallTimer = new DispatcherTimer();
+            uninstallTimer.Tick += (s, e) => AutomaticUninstall();
             timeRemaining = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             timeRemaining.Tick += (s, e) => CalculateRemainingTime();
             TiempoRestanteTexto = "Tiempo restante: 00:00:00";
@@ -377,7 +378,6 @@ namespace CertiControl.viewmodel
             // The interval is applied on each start, so a new automaticUninstallMinutes value
             // takes effect only at the next start or restart.
             uninstallTimer.Interval = TimeSpan.FromMinutes(automaticUninstallMinutes);
-            uninstallTimer.Tick += (s, e) => AutomaticUninstall();
             uninstallTimer.Start();
             _automaticUninstallTimeRemaining = uninstallTimer.Interval;
             timeRemaining.Start();
@@ -523,11 +523,11 @@ namespace CertiControl.viewmodel
         /// <param name="parameter"></param>
         private void Refresh(object parameter)
         {
-            // Both collections come from the same loaded list and the search is not applied again,
-            // so after a refresh every certificate is shown even while SearchText holds a value.
+            // Both collections come from the same loaded list, and the current search is applied
+            // again, so the list keeps matching what SearchText shows.
             List<CertificadoModel> certificados = Certificado.LoadCertificadosTalmevik();
             ocCertificados = new ObservableCollection<CertificadoModel>(certificados);
-            FilteredItems = new ObservableCollection<CertificadoModel>(certificados);
+            FilterItems();
         }
     }
 }

@@ -46,7 +46,7 @@ namespace CertiControl.Tests
             UserSettings.SaveValue("Id", "42");
             try
             {
-                await Assert.ThrowsAnyAsync<Exception>(() => new ComunidadController().LoadFromTalmevikAsync());
+                await Assert.ThrowsAsync<InvalidOperationException>(() => new ComunidadController().LoadFromTalmevikAsync());
             }
             finally
             {

@@ -151,7 +151,7 @@ namespace CertiControl
 
         private void CheckDatabase(FincaDataContext fincaDataContext)
         {
-            var excpectedColumns = new Dictionary<string, Dictionary<string, string>>
+            var expectedColumnsByTable = new Dictionary<string, Dictionary<string, string>>
             {
                 ["comunidades"] = new()
                 {
@@ -161,7 +161,7 @@ namespace CertiControl
                 }
             };
 
-            foreach(var table in excpectedColumns)
+            foreach(var table in expectedColumnsByTable)
             {
                 string tableName = table.Key;
                 var expectedColumns = table.Value;

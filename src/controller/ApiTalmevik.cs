@@ -3,7 +3,7 @@
  * each reply body into an ApiResponse. When asked, it attaches the stored login token as the
  * TALMEVIKTOKEN cookie. Get and Post block the calling thread, while GetAsync and PostAsync retry
  * transport failures up to three times. Failed calls mostly return an empty ApiResponse and may
- * leave a message in ErrorCommuncation. That message keeps the last text written and is not
+ * leave a message in ErrorCommunication. That message keeps the last text written and is not
  * cleared by a later success.
  */
 using CertiControl.model;
@@ -33,7 +33,7 @@ namespace CertiControl.controller
         private bool _hasInternetConnection;
         public bool HasInternetConnection => _hasInternetConnection;
 
-        public string ErrorCommuncation => errorCommunication;
+        public string ErrorCommunication => errorCommunication;
 
         private string errorCommunication = string.Empty;
         public ApiTalmevik()
@@ -87,7 +87,7 @@ namespace CertiControl.controller
             // Blocks the calling thread until the asynchronous send completes.
             var response = _httpClient.SendAsync(request).Result;
             // A non-success status throws HttpRequestException here, and Get has no catch, so the
-            // caller receives it; Post instead turns the status into ErrorCommuncation.
+            // caller receives it; Post instead turns the status into ErrorCommunication.
             response.EnsureSuccessStatusCode();
 
             var json = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -96,7 +96,7 @@ namespace CertiControl.controller
             {
                 return new ApiResponse();
             }
-            return JsonSerializer.Deserialize<ApiResponse>(json, Configuration.seralizeOptions);
+            return JsonSerializer.Deserialize<ApiResponse>(json, Configuration.serializeOptions);
         }
 
         public ApiResponse Post<T>(string endpoint, T data, bool useCookie = false)
@@ -120,7 +120,7 @@ namespace CertiControl.controller
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                 // The payload is serialized with default serializer options, not the
-                // Configuration.seralizeOptions used to read replies.
+                // Configuration.serializeOptions used to read replies.
                 var json = System.Text.Json.JsonSerializer.Serialize(data);
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -145,7 +145,7 @@ namespace CertiControl.controller
                 {
                     return new ApiResponse();
                 }
-                return JsonSerializer.Deserialize<ApiResponse>(responseBody, Configuration.seralizeOptions);
+                return JsonSerializer.Deserialize<ApiResponse>(responseBody, Configuration.serializeOptions);
             }
             catch (Exception ex)
             {
@@ -210,7 +210,7 @@ namespace CertiControl.controller
                     {
                         return new ApiResponse();
                     }
-                    return JsonSerializer.Deserialize<ApiResponse>(json, Configuration.seralizeOptions);
+                    return JsonSerializer.Deserialize<ApiResponse>(json, Configuration.serializeOptions);
                 }
                 catch (HttpRequestException) when (attempt < maxRetries)
                 {
@@ -266,7 +266,7 @@ namespace CertiControl.controller
                     {
                         return new ApiResponse();
                     }
-                    return JsonSerializer.Deserialize<ApiResponse>(responseBody, Configuration.seralizeOptions);
+                    return JsonSerializer.Deserialize<ApiResponse>(responseBody, Configuration.serializeOptions);
                 }
                 catch (HttpRequestException) when (attempt < maxRetries)
                 {

@@ -86,7 +86,7 @@ namespace CertiControl.controller
                     {
                         // The userData claim holds a JSON object whose role, id, nombre and email
                         // fields are read into UserData.
-                        var user = JsonSerializer.Deserialize<UserData>(data, Configuration.seralizeOptions);
+                        var user = JsonSerializer.Deserialize<UserData>(data, Configuration.serializeOptions);
 
                         // Accepts the user only when role exactly equals an entry of
                         // filteredRoles; string equality here is ordinal, so a difference in

@@ -30,7 +30,7 @@ namespace CertiControl.model
         public static class Configuration
         {
             // Las respuestas del servicio web no distinguen mayúsculas en los nombres.
-            public static readonly JsonSerializerOptions seralizeOptions = new() { PropertyNameCaseInsensitive = true };
+            public static readonly JsonSerializerOptions serializeOptions = new() { PropertyNameCaseInsensitive = true };
         }
     }
 }

@@ -199,7 +199,7 @@ namespace CertiControl.services
                             // Each selected community gets its own download, import and database
                             // update, one after another.
                             var azureResult = this.DescargarCertificadoFromAzure(item.Id);
-                            var DownloadCertResult = azureResult.bCertDwonloadResult;
+                            var DownloadCertResult = azureResult.bCertDownloadResult;
                             var DownloadCert = azureResult.CertificadoAzure;
                             var bConnectionResponse = false;
                             var idCertificateImport = "";
@@ -458,7 +458,7 @@ namespace CertiControl.services
         /// The fourth item separates an exception (true) from an ordinary negative answer (false).
         /// ChangeStatus aborts the whole batch only in the first case.
         /// </summary>
-        private (bool bCertDwonloadResult, string message, CertificadoAzure? CertificadoAzure, bool bConnectionFailed) DescargarCertificadoFromAzure(int comunidadId)
+        private (bool bCertDownloadResult, string message, CertificadoAzure? CertificadoAzure, bool bConnectionFailed) DescargarCertificadoFromAzure(int comunidadId)
         {
             try
             {

@@ -18,7 +18,7 @@ namespace CertiControl.Tests
             Assert.True(login.data!.check);
 
             var token = new Authenticator().ConvertJwtStringToJwtSecurityToken(login.data.token);
-            var usuario = JsonSerializer.Deserialize<UserData>(token.Claims.Single(c => c.Type == "userData").Value, Constantes.Configuration.seralizeOptions)!;
+            var usuario = JsonSerializer.Deserialize<UserData>(token.Claims.Single(c => c.Type == "userData").Value, Constantes.Configuration.serializeOptions)!;
             Assert.Equal("ROLE_ADMINFINCAS", usuario.role);
 
             UserSettings.SaveValue("Fincatoken", login.data.token);

@@ -48,7 +48,7 @@ namespace CertiControl.controller
         {
             bool success = false;
             // roles permitidos
-            string[] filteredRoles = new string[] { "ROLE_ADMINFINCAS" };
+            string[] allowedRoles = new string[] { "ROLE_ADMINFINCAS" };
             string? data = null;
             try
             {                
@@ -73,10 +73,10 @@ namespace CertiControl.controller
                 {
                     // ReadJwtToken parses the token to expose its payload claims; a malformed
                     // string throws and ends in the catch below.
-                    var claims = ConvertJwtStringToJwtSecurityToken(response.data.token.ToString());
+                    var jwtToken = ConvertJwtStringToJwtSecurityToken(response.data.token.ToString());
                     // ToDictionary throws if two claims share the same type, which also lands in
                     // the catch and returns false.
-                    var claimsDictionary = claims.Payload.Claims.ToDictionary(claim => claim.Type, claim => claim.Value);
+                    var claimsDictionary = jwtToken.Payload.Claims.ToDictionary(claim => claim.Type, claim => claim.Value);
 
                     if (claimsDictionary != null && claimsDictionary.ContainsKey("userData"))
                     {
@@ -89,9 +89,9 @@ namespace CertiControl.controller
                         var user = JsonSerializer.Deserialize<UserData>(data, Configuration.serializeOptions);
 
                         // Accepts the user only when role exactly equals an entry of
-                        // filteredRoles; string equality here is ordinal, so a difference in
+                        // allowedRoles; string equality here is ordinal, so a difference in
                         // letter case is rejected.
-                        if (Array.IndexOf(filteredRoles, user.role) >= 0)
+                        if (Array.IndexOf(allowedRoles, user.role) >= 0)
                         {
                             UserSettings.SaveValue("Fincatoken", response.data.token.ToString());
                             UserSettings.SaveValue("Id", user.id);

@@ -201,7 +201,7 @@ namespace CertiControl.services
                             var azureResult = this.DescargarCertificadoFromAzure(item.Id);
                             var DownloadCertResult = azureResult.bCertDownloadResult;
                             var DownloadCert = azureResult.CertificadoAzure;
-                            var bConnectionResponse = false;
+                            var bImportResult = false;
                             var idCertificateImport = "";
                             
                             // A failed connection, meaning an exception during the download, ends
@@ -220,14 +220,14 @@ namespace CertiControl.services
                             {
                                 OnMensajeEnviado("Importando certificado de la comunidad " + item.Nombre);
                                 var resultadoInstalacion = this.ImportCertificateFromString(DownloadCert.Certificado, DownloadCert.CertificadoPWD, item.Nombre);
-                                bConnectionResponse = resultadoInstalacion.Item1;
+                                bImportResult = resultadoInstalacion.Item1;
                                 idCertificateImport = resultadoInstalacion.Item2;
                             }
 
                             // The same checks plus a successful import. The community is marked
                             // active and its thumbprint is saved, so deactivation can find the
                             // certificate in the store later.
-                            if (DownloadCertResult && DownloadCert != null && bConnectionResponse != false)
+                            if (DownloadCertResult && DownloadCert != null && bImportResult != false)
                             {
                                 item.Activado = true;
                                 item.Thumbprint = idCertificateImport;
@@ -465,30 +465,30 @@ namespace CertiControl.services
                 // Both identifiers are sent as Base64 of their UTF-8 text; for example, community
                 // 42 is sent as "NDI=".
                 var comunidadIdB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(comunidadId.ToString()));
-                var deviceId = Convert.ToBase64String(Encoding.UTF8.GetBytes(UserSettings.GetValue("Id")));
+                var administradorIdB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(UserSettings.GetValue("Id")));
 
                 var objEnvio = new
                 {
                     idcomunidad = comunidadIdB64,
-                    idadministrador = deviceId
+                    idadministrador = administradorIdB64
                 };
 
                 
-                ApiResponse bdResponse = apiTalmevik.Post(Routes.CertificadosComunidades, objEnvio, true);
+                ApiResponse apiResponse = apiTalmevik.Post(Routes.CertificadosComunidades, objEnvio, true);
                 // A missing data payload counts as a plain failure and is checked before the
                 // status code. A 200 without a certificate means the community has none to
                 // download.
-                if (bdResponse.data == null)
+                if (apiResponse.data == null)
                 {
                     OnMensajeEnviado("Error al descargar el certificado" );
                     return (false, "Error al descargar los certificados", null, false);
                 }
-                else if (bdResponse.status.code.Equals(200))
+                else if (apiResponse.status.code.Equals(200))
                 {
-                    if(bdResponse.data.Certificado != null)
+                    if(apiResponse.data.Certificado != null)
                     {
                         OnMensajeEnviado("Certificado descargado correctamente" );
-                        var CertificadoAzure = bdResponse.data.Certificado;
+                        var CertificadoAzure = apiResponse.data.Certificado;
                         return (true, "Certificados descargados correctamente", CertificadoAzure, false);
 
                     }

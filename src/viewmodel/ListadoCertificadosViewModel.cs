@@ -141,7 +141,7 @@ namespace CertiControl.viewmodel
         /// Its enabled state, together with uninstallTimer's, decides whether
         /// CalculateRemainingTime counts down or resets the text to zero.
         /// </summary>
-        private DispatcherTimer timeRemaining;
+        private DispatcherTimer timeRemainingTimer;
 
         /// <summary>
         /// ICommand: commands to manage actions view
@@ -180,8 +180,8 @@ namespace CertiControl.viewmodel
             // field.
             uninstallTimer = new DispatcherTimer();
             uninstallTimer.Tick += (s, e) => AutomaticUninstall();
-            timeRemaining = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            timeRemaining.Tick += (s, e) => CalculateRemainingTime();
+            timeRemainingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            timeRemainingTimer.Tick += (s, e) => CalculateRemainingTime();
             TiempoRestanteTexto = "Tiempo restante: 00:00:00";
 
             // LoadConfiguration already calls InitThreadAutomaticUninstall. The next call
@@ -309,16 +309,16 @@ namespace CertiControl.viewmodel
         /// <param name="parameter"></param>
         private void ImportCertificate(object parameter)
         {
-            CertiControl.views.controls.ImportFileDialog importViewModel = new CertiControl.views.controls.ImportFileDialog();
-            bool? result = importViewModel.ShowDialog();
+            CertiControl.views.controls.ImportFileDialog importDialog = new CertiControl.views.controls.ImportFileDialog();
+            bool? result = importDialog.ShowDialog();
 
             // The dialog's path, password and descriptive name are read only when it returns true;
             // cancelling leaves everything unchanged.
             if (result == true)
             {
-                var filePath = importViewModel.SelectedFilePath;
-                var password = importViewModel.Password;
-                var nombreDescription = importViewModel.NombreDescription;
+                var filePath = importDialog.SelectedFilePath;
+                var password = importDialog.Password;
+                var nombreDescription = importDialog.NombreDescription;
 
                 // The controller returns a tuple: Item1 is success, and Item2 is the message shown
                 // in either case.
@@ -327,7 +327,7 @@ namespace CertiControl.viewmodel
                 if (importResult.Item1)
                 {
                     MessageBox.Show(importResult.Item2, Modales.TITLE_COMMON, MessageBoxButton.OK, MessageBoxImage.Information);
-                    importViewModel.Close();
+                    importDialog.Close();
                     Refresh(true);
                     // Restarting gives the newly imported certificate a full interval before
                     // automatic uninstall. When automatic uninstall is off, the call just returns.
@@ -380,7 +380,7 @@ namespace CertiControl.viewmodel
             uninstallTimer.Interval = TimeSpan.FromMinutes(automaticUninstallMinutes);
             uninstallTimer.Start();
             _automaticUninstallTimeRemaining = uninstallTimer.Interval;
-            timeRemaining.Start();
+            timeRemainingTimer.Start();
         }
 
         /// <summary>
@@ -391,11 +391,11 @@ namespace CertiControl.viewmodel
             // With either timer stopped, the text resets to zero and the countdown stops.
             // Otherwise one second is subtracted and formatted from the Hours, Minutes and Seconds
             // components; for example, 00:30:00 becomes "00:29:59".
-            if (!uninstallTimer.IsEnabled || !timeRemaining.IsEnabled)
+            if (!uninstallTimer.IsEnabled || !timeRemainingTimer.IsEnabled)
             {
                 TiempoRestanteTexto = "Tiempo restante: 00:00:00";
                 OnPropertyChanged(nameof(TiempoRestanteTexto));
-                timeRemaining.Stop();
+                timeRemainingTimer.Stop();
                 return;
             }
             _automaticUninstallTimeRemaining = _automaticUninstallTimeRemaining.Add(TimeSpan.FromSeconds(-1));

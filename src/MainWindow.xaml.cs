@@ -20,7 +20,7 @@ namespace CertiControl
         public MainWindow()
         {
             InitializeComponent();
-            lblCopy.Content = $"(c) {DateTime.Now.Year.ToString()} Talmevik Software SL";
+            lblCopy.Content = $"(c) {DateTime.Now.Year} Talmevik Software SL";
             lblVersion.Content = Assembly.GetExecutingAssembly().GetName().Version?.ToString();
             MensajeEstado("Iniciando...");
 

@@ -151,7 +151,7 @@ namespace CertiControl.controller
             {
                 // Transport and parsing exceptions are shown in a message box and swallowed, so
                 // callers of Post only ever see an empty ApiResponse on failure.
-                System.Windows.MessageBox.Show(ex.Message.ToString());
+                System.Windows.MessageBox.Show(ex.Message);
                 return new ApiResponse();
             }
         }

@@ -69,11 +69,11 @@ namespace CertiControl.controller
                 // Post returns an empty ApiResponse.
                 var response = apiTalmevik.Post<model.Login>(Routes.Login, loginRequest);
 
-                if (response.data.check.Equals(true))
+                if (response.data.check)
                 {
                     // ReadJwtToken parses the token to expose its payload claims; a malformed
                     // string throws and ends in the catch below.
-                    var jwtToken = ConvertJwtStringToJwtSecurityToken(response.data.token.ToString());
+                    var jwtToken = ConvertJwtStringToJwtSecurityToken(response.data.token);
                     // ToDictionary throws if two claims share the same type, which also lands in
                     // the catch and returns false.
                     var claimsDictionary = jwtToken.Payload.Claims.ToDictionary(claim => claim.Type, claim => claim.Value);
@@ -93,7 +93,7 @@ namespace CertiControl.controller
                         // letter case is rejected.
                         if (Array.IndexOf(allowedRoles, user.role) >= 0)
                         {
-                            UserSettings.SaveValue("Fincatoken", response.data.token.ToString());
+                            UserSettings.SaveValue("Fincatoken", response.data.token);
                             UserSettings.SaveValue("Id", user.id);
                             UserSettings.SaveValue("Name", user.nombre);
                             UserSettings.SaveValue("Email", user.email);
@@ -111,7 +111,7 @@ namespace CertiControl.controller
             {
                 // Any failure, including network, token or JSON errors, is shown to the user and
                 // reported as an unsuccessful login.
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
                 return false;
             }
         }

@@ -34,7 +34,7 @@ namespace CertiControl.controller
                     Thumbprint = cert.Thumbprint,
                     NotBefore = cert.NotBefore.ToString(),
                     NotAfter = cert.NotAfter.ToString(),
-                    FriendlyName = cert.FriendlyName.ToString()
+                    FriendlyName = cert.FriendlyName
                 });
             }
             store.Close();
@@ -52,8 +52,7 @@ namespace CertiControl.controller
         public (bool, string) InstalarCertificado(string ruta, string password, string nombreDescriptivo)
         {
             // The service's (success, errorMessage) pair is passed back unchanged.
-            var (success, errorMessage) = App.CertificadoService.ImportCertificate(ruta, password, false, nombreDescriptivo);
-            return (success, errorMessage);
+            return App.CertificadoService.ImportCertificate(ruta, password, false, nombreDescriptivo);
 
         }
 
@@ -69,7 +68,6 @@ namespace CertiControl.controller
 
                     // Buscar el certificado por su Thumbprint
                     X509Certificate2? certToDelete = store.Certificates
-                        .Cast<X509Certificate2>()
                         .FirstOrDefault(cert => cert.Thumbprint.Equals(thumbprint, StringComparison.OrdinalIgnoreCase));
 
                     // Thumbprints are compared ignoring case, so an uppercase or lowercase hex
@@ -89,7 +87,7 @@ namespace CertiControl.controller
             {
                 // Errors opening or changing the store are shown to the user instead of thrown;
                 // the returned flag still tells whether Remove had already succeeded.
-                MessageBox.Show("Error al eliminar el certificado: " + Helpers.DOUBLE_CR + ex.Message.ToString(), CertiControl.model.Constantes.Modales.TITLE_COMMON, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Error al eliminar el certificado: " + Helpers.DOUBLE_CR + ex.Message, CertiControl.model.Constantes.Modales.TITLE_COMMON, MessageBoxButton.OK, MessageBoxImage.Error);
                 return eliminado;
             }
             return eliminado;

@@ -126,9 +126,6 @@ namespace CertiControl.services
 
             try
             {
-                string _certificate;
-                string _password;
-
                 // Activado is set on each model before the store operation, so the in-memory flag
                 // changes even if the import or removal fails. Only a successful operation leads
                 // to Update, and bResultado holds the outcome of the last certificate.
@@ -141,9 +138,7 @@ namespace CertiControl.services
                         // encrypted password, as written by ImportCertificate. The password is
                         // decrypted here, and the data is decrypted inside ImportCertificate's
                         // fromDatabase branch.
-                        _certificate = certificate.Cert;
-                        _password = Security.Decrypt(certificate.Password);
-                        var addResult = this.ImportCertificate(_certificate, _password, true);
+                        var addResult = this.ImportCertificate(certificate.Cert, Security.Decrypt(certificate.Password), true);
                         if(addResult.Item1)Update(certificate);
                         bResultado = addResult.Item1;
                         sMensaje += addResult.Item2;
@@ -302,7 +297,7 @@ namespace CertiControl.services
                 using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.ReadWrite);
-                    var cert = store.Certificates.Cast<X509Certificate2>()
+                    var cert = store.Certificates
                                    .FirstOrDefault(c => c.Thumbprint.Equals(thumbprint, StringComparison.OrdinalIgnoreCase));
 
                     // Only the first match is removed. With no match, the result is false with an
@@ -326,7 +321,7 @@ namespace CertiControl.services
             catch (Exception ex)
             {
                 // Manejo de excepciones
-                sMensaje = sMensaje + "El certificado con huella digital " + thumbprint + " no se ha podido desactivar de forma automática. Error: " + Helpers.DOUBLE_CR + ex.Message.ToString();
+                sMensaje = sMensaje + "El certificado con huella digital " + thumbprint + " no se ha podido desactivar de forma automática. Error: " + Helpers.DOUBLE_CR + ex.Message;
             }
             return (bResultado, sMensaje);
         }
@@ -377,13 +372,13 @@ namespace CertiControl.services
                     certificado.Password = Security.Encrypt(password);
                     certificado.NotAfter = x509Certificate.NotAfter.ToString();
                     certificado.NotBefore = x509Certificate.NotBefore.ToString();
-                    certificado.SerialNumber = x509Certificate.SerialNumber.ToString();
+                    certificado.SerialNumber = x509Certificate.SerialNumber;
                     // A caller-supplied descriptive name wins; otherwise the certificate's own
                     // friendly name is used. The choice is set only on the model, not on the
                     // certificate added to the store.
                     if (String.IsNullOrEmpty(nombreDescriptivo))
                     {
-                        certificado.FriendlyName = x509Certificate.FriendlyName.ToString();
+                        certificado.FriendlyName = x509Certificate.FriendlyName;
                     }
                     else
                     {
@@ -401,7 +396,7 @@ namespace CertiControl.services
             catch (Exception ex)
             {
                 // Manejo de excepciones
-                return (false, "Error al importar el certificado: " + Helpers.DOUBLE_CR + ex.Message.ToString());
+                return (false, "Error al importar el certificado: " + Helpers.DOUBLE_CR + ex.Message);
             }
         }
 
@@ -416,8 +411,6 @@ namespace CertiControl.services
         {
             try
             {
-                string sCertB64 = string.Empty;
-
                 // Decodificar Base64 a bytes
                 byte[] certBytes = Convert.FromBase64String(certificateBase64);
                 // Both values arrive Base64-encoded. The password bytes are read as UTF-8 text;
@@ -425,7 +418,7 @@ namespace CertiControl.services
                 byte[] passwordBytes = Convert.FromBase64String(passwordBase64);
 
                 // Convertir passwordBytes a string
-                string passwordDecoded = Encoding.UTF8.GetString(passwordBytes).ToString(); ;
+                string passwordDecoded = Encoding.UTF8.GetString(passwordBytes);
 
                 // Cargar certificado desde los bytes
                 var x509Certificate = X509CertificateLoader.LoadPkcs12(certBytes, passwordDecoded, X509KeyStorageFlags.PersistKeySet);
@@ -441,16 +434,14 @@ namespace CertiControl.services
                 }
 
                 // On success, Item2 is the thumbprint, and ChangeStatus saves it on the community.
-                sCertB64 = x509Certificate.Thumbprint;
-
-                return (true, sCertB64);
+                return (true, x509Certificate.Thumbprint);
             }
             catch (Exception ex)
             {
                 // Failures are reported through the event as well as returned, because
                 // ChangeStatus does not pass this message on to its own result.
-                OnMensajeEnviado("Error al importar el certificado: " + ex.Message.ToString());
-                return (false, "Error al importar el certificado: " + Helpers.DOUBLE_CR + ex.Message.ToString());
+                OnMensajeEnviado("Error al importar el certificado: " + ex.Message);
+                return (false, "Error al importar el certificado: " + Helpers.DOUBLE_CR + ex.Message);
             }
         }
 
@@ -488,8 +479,7 @@ namespace CertiControl.services
                     if(apiResponse.data.Certificado != null)
                     {
                         OnMensajeEnviado("Certificado descargado correctamente" );
-                        var CertificadoAzure = apiResponse.data.Certificado;
-                        return (true, "Certificados descargados correctamente", CertificadoAzure, false);
+                        return (true, "Certificados descargados correctamente", apiResponse.data.Certificado, false);
 
                     }
                     return (false, "No se han encontrado certificados para la comunidad seleccionada", null, false);

@@ -408,10 +408,9 @@ namespace CertiControl.viewmodel
         /// </summary>
         private void AutomaticUninstall()
         {
-            List<CertificadoModel> certificates = new List<CertificadoModel>();
             // Only certificates with Activado true are passed to ChangeStatus with false, which
             // removes each one from the store by thumbprint.
-            certificates = ocCertificados.Where(c => c.Activado).ToList();
+            List<CertificadoModel> certificates = ocCertificados.Where(c => c.Activado).ToList();
 
             // If nothing is active, nothing changes and no message is shown, but the timer is
             // still stopped below.

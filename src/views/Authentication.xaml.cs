@@ -28,7 +28,7 @@ namespace CertiControl.views
             try
             {
                 var mail = txtUsuario.Text;
-                var password = txtPassword.Password.ToString();
+                var password = txtPassword.Password;
                 var mensajeErr = "";
 
                 // Trim makes a name made only of spaces count as missing, and the e-mail format is
@@ -64,7 +64,7 @@ namespace CertiControl.views
                     return;
                 }
 
-                if (loggedIn.Equals(true))
+                if (loggedIn)
                 {
                     var userName = UserSettings.GetValue("Name");
                     MessageBox.Show($"Bienvenido/a de nuevo, {userName}\n\nAl cerrarse este mensaje se actualizarán las comunidades disponibles en Talmevik con el certificado digital asociado\n\nEste proceso puede tardar unos minutos dependiendo de su conexión a internet", Constantes.Modales.TITLE_LOGIN, MessageBoxButton.OK, MessageBoxImage.Information);

@@ -46,7 +46,7 @@ namespace CertiControl
                     return;
                 }
 
-                // Código existente para comprobar autenticación y abrir vistas
+                // Comprobar autenticación y abrir vistas
                 if (authenticator.Authenticated())
                 {
                     MensajeEstado("Sincronizando comunidades...");

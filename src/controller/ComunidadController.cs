@@ -164,7 +164,7 @@ namespace CertiControl.controller
                 var comunidadesLocales = new List<ComunidadesModel>();
                 var comunidadesTalmevik = new List<ComunidadesModel>();
 
-                //  Obtener comunidades desde la base de datos
+                // Obtener comunidades desde la base de datos
                 try
                 {
                     comunidadesLocales = await LoadComunidadesFromDBAsync();
@@ -177,7 +177,7 @@ namespace CertiControl.controller
                     return; // Detener proceso si falla la BBDD
                 }
 
-                //  Intentar obtener comunidades de Talmevik con reintentos
+                // Intentar obtener comunidades de Talmevik con reintentos
                 int maxRetries = 3;
                 // Any exception is retried after a one-second pause while attempt is below
                 // maxRetries. A third failure is shown to the user and ends the method without
@@ -200,7 +200,7 @@ namespace CertiControl.controller
                     }
                 }
 
-                // 3️⃣ Eliminar comunidades locales que ya no están en Talmevik
+                // Eliminar comunidades locales que ya no están en Talmevik
                 var comunidadesTalmevikIds = comunidadesTalmevik.Select(c => c.Id).ToList();
                 // An empty remote list marks every local community for deletion; a non-ok reply
                 // throws above instead.
@@ -222,7 +222,7 @@ namespace CertiControl.controller
                     }
                 }
 
-                // 4️⃣ Procesar comunidades obtenidas de Talmevik
+                // Procesar comunidades obtenidas de Talmevik
                 foreach (var comunidadWS in comunidadesTalmevik)
                 {
                     var comunidadLocal = comunidadesLocales.FirstOrDefault(c => c.Id == comunidadWS.Id);

@@ -114,11 +114,11 @@ namespace CertiControl.services
         }
 
         /// <summary>
-        /// Změní stav certifikátů (aktivní / neaktivní).
+        /// Changes the status of certificates (active / inactive).
         /// </summary>
-        /// <param name="certificados">Seznam certifikátů, u kterých se má změnit stav.</param>
-        /// <param name="newStatus">Požadovaný nový stav (true = aktivní, false = neaktivní).</param>
-        /// <returns>Vrací n-tici s příznakem výsledku a informativní zprávou.</returns>
+        /// <param name="certificados">The certificates whose status is to change.</param>
+        /// <param name="newStatus">The new status (true = active, false = inactive).</param>
+        /// <returns>Returns a tuple containing a boolean result and a status message.</returns>
         public (bool, string) ChangeStatus(List<CertificadoModel> certificados, bool newStatus)
         {
             var bResultado = false;
